@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using PritaRex;
+using Xunit;
+
+public class LicTests
+{
+    [Fact]
+    public void VerifyRefusesEmptyMalformedAndUnsignedCodes()
+    {
+        string exp, err;
+        Assert.False(Lic.Verify("  ", "PRICE:X", out exp, out err));
+        Assert.Equal("空注册码", err);
+        Assert.False(Lic.Verify("ZC2.abc.def", "PRICE:X", out exp, out err));
+        Assert.Equal("格式不对", err);
+        Assert.False(Lic.Verify("ZC1.abc", "PRICE:X", out exp, out err));
+        Assert.Equal("格式不对", err);
+        // well formed, but signed by nobody
+        string payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("PRICE:X||")).TrimEnd('=');
+        byte[] der = new byte[70]; der[0] = 0x30; der[1] = 68; der[2] = 2; der[3] = 32; der[4] = 1; der[36] = 2; der[37] = 32; der[38] = 1;
+        Assert.False(Lic.Verify("ZC1." + payload + "." + Convert.ToBase64String(der).TrimEnd('='), "PRICE:X", out exp, out err));
+        Assert.NotEqual("", err);
+    }
+
+    [Fact]
+    public void NormUppercasesAndDropsDashesAndSpaces()
+    {
+        Assert.Equal("PRICE:ABCD12", Lic.Norm("price:ab-cd 12"));
+        Assert.Equal("", Lic.Norm(null));
+    }
+}
+
+public class TrialTests : IDisposable
+{
+    static readonly string TrialFile = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "welnovio_trial.dat");
+    readonly string _reg, _file;
+
+    public TrialTests()
+    {
+        _reg = ReadReg();
+        _file = File.Exists(TrialFile) ? File.ReadAllText(TrialFile) : null;
+    }
+
+    public void Dispose()
+    {
+        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\FenveNix"))
+            if (_reg == null) k.DeleteValue("t", false); else k.SetValue("t", _reg);
+        if (_file == null) File.Delete(TrialFile); else File.WriteAllText(TrialFile, _file);
+    }
+
+    static string ReadReg()
+    {
+        using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\FenveNix"))
+            return k == null ? null : k.GetValue("t") as string;
+    }
+
+    static string Day(int offset) { return DateTime.Today.AddDays(offset).ToString("yyyyMMdd"); }
+
+    static int Left(string reg, string file)
+    {
+        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\FenveNix")) k.SetValue("t", reg);
+        File.WriteAllText(TrialFile, file);
+        return Lic.TrialDaysLeft();
+    }
+
+    [Fact]
+    public void StartedTwoDaysAgoLeavesFive() { Assert.Equal(5, Left(Day(-2), Day(-2))); }
+
+    [Fact]
+    public void EarlierOfRegistryAndFileWinsAndIsWrittenToBoth()
+    {
+        Assert.Equal(3, Left(Day(-1), Day(-4)));
+        Assert.Equal(Day(-4), ReadReg());
+        Assert.Equal(1, Left(Day(-6), Day(-2)));
+        Assert.Equal(Day(-6), File.ReadAllText(TrialFile));
+    }
+
+    [Fact]
+    public void FutureStartClampsUsedDaysAtZero() { Assert.Equal(7, Left(Day(5), Day(5))); }
+
+    [Fact]
+    public void ExpiredStartGivesZero() { Assert.Equal(0, Left(Day(-30), Day(-30))); }
+
+    [Fact]
+    public void InvalidStoredValueCountsAsAbsent()
+    {
+        Assert.Equal(4, Left("2026-01-01", Day(-3)));
+        Assert.Equal(Day(-3), ReadReg());
+        Assert.Equal(7, Left("19990101", "abc"));
+    }
+}
