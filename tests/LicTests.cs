@@ -91,3 +91,29 @@ public class TrialTests : IDisposable
         Assert.Equal(7, Left("19990101", "abc"));
     }
 }
+
+public class PollActivTests : IDisposable
+{
+    readonly string _url = Lic.ActivUrl;
+    public void Dispose() { Lic.ActivUrl = _url; }
+
+    [Fact]
+    public void PollActivGetsRevokeFromTheStandIn()
+    {
+        using (Stand stand = new Stand())
+        {
+            string token;
+            Lic.ActivUrl = stand.Url + "/ract.asp";
+            Assert.Equal("REVOKE", Lic.PollActiv(out token));
+            Assert.Equal("", token);
+        }
+    }
+
+    [Fact]
+    public void PollActivReportsAClosedPortAsError()
+    {
+        string token;
+        Lic.ActivUrl = "http://127.0.0.1:" + Stand.FreePort() + "/ract.asp";
+        Assert.StartsWith("ERR:", Lic.PollActiv(out token));
+    }
+}
