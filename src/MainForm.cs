@@ -741,7 +741,7 @@ namespace PritaRex
             _content.SuspendLayout();
             _content.Controls.Add(root);
             _content.ResumeLayout(true);
-            _fitPass = 0;
+            AutoFitResult();
         }
 
         // Ancho util del area de contenido (con piso).
@@ -944,20 +944,7 @@ namespace PritaRex
                     // Runs only after OK. The dialog is expected to have written the new scale
                     // into `_cfg`.
                     _effScale = _cfg.FontScale;   // guardar fija la escala nueva
-                    try { if (_fBrand != null) _fBrand.Dispose(); } catch { }
-                    try { if (_fStore != null) _fStore.Dispose(); } catch { }
-                    try { if (_fQuery != null) _fQuery.Dispose(); } catch { }
-                    try { if (_fName != null) _fName.Dispose(); } catch { }
-                    try { if (_fSub != null) _fSub.Dispose(); } catch { }
-                    try { if (_fCode != null) _fCode.Dispose(); } catch { }
-                    try { if (_fPriceL != null) _fPriceL.Dispose(); } catch { }
-                    try { if (_fPrice != null) _fPrice.Dispose(); } catch { }
-                    try { if (_fUnit != null) _fUnit.Dispose(); } catch { }
-                    try { if (_fIdleSub != null) _fIdleSub.Dispose(); } catch { }
-                    try { if (_fIdleSlogan != null) _fIdleSlogan.Dispose(); } catch { }
-                    try { if (_fHint != null) _fHint.Dispose(); } catch { }
-                    try { if (_fOthers != null) _fOthers.Dispose(); } catch { }
-                    try { if (_fOthersSub != null) _fOthersSub.Dispose(); } catch { }
+                    DisposeAllFonts();
                     BuildFonts();
                     _lblStore.Text = _cfg.Tienda;
                     ApplyChrome();
@@ -969,22 +956,15 @@ namespace PritaRex
             _txt.Focus();
         }
 
+        // The old fonts are freed only after the caller has built the new ones, handed them to the
+        // controls and redrawn the content; a font that a control still holds is kept.
         private void DisposeAllFonts()
         {
-            try { if (_fBrand != null) _fBrand.Dispose(); } catch { }
-            try { if (_fStore != null) _fStore.Dispose(); } catch { }
-            try { if (_fQuery != null) _fQuery.Dispose(); } catch { }
-            try { if (_fName != null) _fName.Dispose(); } catch { }
-            try { if (_fSub != null) _fSub.Dispose(); } catch { }
-            try { if (_fCode != null) _fCode.Dispose(); } catch { }
-            try { if (_fPriceL != null) _fPriceL.Dispose(); } catch { }
-            try { if (_fPrice != null) _fPrice.Dispose(); } catch { }
-            try { if (_fUnit != null) _fUnit.Dispose(); } catch { }
-            try { if (_fIdleSub != null) _fIdleSub.Dispose(); } catch { }
-            try { if (_fIdleSlogan != null) _fIdleSlogan.Dispose(); } catch { }
-            try { if (_fHint != null) _fHint.Dispose(); } catch { }
-            try { if (_fOthers != null) _fOthers.Dispose(); } catch { }
-            try { if (_fOthersSub != null) _fOthersSub.Dispose(); } catch { }
+            Font[] old = { _fBrand, _fStore, _fQuery, _fName, _fSub, _fCode, _fPriceL, _fPrice, _fUnit, _fIdleSub, _fIdleSlogan, _fHint, _fOthers, _fOthersSub };
+            BeginInvoke((MethodInvoker)delegate {
+                foreach (Font f in old)
+                    if (f != null && f != _lblBrand.Font && f != _lblStore.Font && f != _txt.Font) f.Dispose();
+            });
         }
 
         private void TryExit()
