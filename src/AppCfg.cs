@@ -85,6 +85,8 @@ namespace PritaRex
                 sb.AppendLine("slogan=" + Slogan);
                 sb.AppendLine("fontscale=" + FontScale.ToString(CultureInfo.InvariantCulture));
                 sb.AppendLine("wkweb=" + BaseUrl());
+                sb.AppendLine("token=" + Token);
+                sb.AppendLine("activ_url=" + Lic.ActivUrl);
                 sb.AppendLine("logo=" + LogoPath);
                 sb.AppendLine("autostart=" + (AutoStart ? "1" : "0"));
                 sb.AppendLine("pricemode=" + (DualPrice ? "dual" : "single"));

@@ -60,9 +60,11 @@ public class AppCfgTests : IDisposable
         AppCfg c = AppCfg.Load(_dir);
         c.Tienda = "Tienda Uno"; c.Subtitle = "Sub"; c.Slogan = "Lema"; c.FontScale = 0.85;
         c.WkWeb = "http://127.0.0.1:9/"; c.LogoPath = "/x/logo.png"; c.AutoStart = true; c.DualPrice = false;
+        c.Token = "SECRETO"; Lic.ActivUrl = "http://127.0.0.1:9/ract.asp";
         c.Save();
+        Lic.ActivUrl = _activ;
         AppCfg r = AppCfg.Load(_dir);
-        Assert.Equal(new object[] { "Tienda Uno", "Sub", "Lema", 0.85, "http://127.0.0.1:9", "/x/logo.png", true, false },
-            new object[] { r.Tienda, r.Subtitle, r.Slogan, r.FontScale, r.BaseUrl(), r.LogoPath, r.AutoStart, r.DualPrice });
+        Assert.Equal(new object[] { "Tienda Uno", "Sub", "Lema", 0.85, "http://127.0.0.1:9", "/x/logo.png", true, false, "SECRETO", "http://127.0.0.1:9/ract.asp" },
+            new object[] { r.Tienda, r.Subtitle, r.Slogan, r.FontScale, r.BaseUrl(), r.LogoPath, r.AutoStart, r.DualPrice, r.TokenRo, Lic.ActivUrl });
     }
 }
