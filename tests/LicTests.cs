@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using PritaRex;
@@ -35,7 +37,7 @@ public class LicTests
 public class TrialTests : IDisposable
 {
     static readonly string TrialFile = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "welnovio_trial.dat");
-    readonly string _reg, _file;
+    readonly string _reg, _file, _url = Lic.ActivUrl;
 
     public TrialTests()
     {
@@ -45,6 +47,7 @@ public class TrialTests : IDisposable
 
     public void Dispose()
     {
+        Lic.ActivUrl = _url;
         using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\FenveNix"))
             if (_reg == null) k.DeleteValue("t", false); else k.SetValue("t", _reg);
         if (_file == null) File.Delete(TrialFile); else File.WriteAllText(TrialFile, _file);
@@ -82,6 +85,29 @@ public class TrialTests : IDisposable
 
     [Fact]
     public void ExpiredStartGivesZero() { Assert.Equal(0, Left(Day(-30), Day(-30))); }
+
+    [Fact]
+    public void GateLetsTheTrialContinueAndAnExpiredTrialOnlyExit()
+    {
+        string status;
+        List<string> buttons = new List<string>();
+        using (Stand stand = new Stand())
+        {
+            Lic.ActivUrl = stand.Url + "/ract.asp";   // answers REVOKE
+            Left(Day(-2), Day(-2));
+            using (MainFormTests.OnOpen(f => f is RegForm, f => MainFormTests.Click(f, "Continuar prueba (继续试用)")))
+                Assert.True(Lic.Ensure(out status));
+            Assert.StartsWith("Prueba: 5 días", status);
+            Left(Day(-30), Day(-30));
+            using (MainFormTests.OnOpen(f => f is RegForm, f => {
+                buttons.AddRange(MainFormTests.All(f).OfType<Button>().Select(b => b.Text));
+                MainFormTests.Click(f, "Salir (退出)");
+            }))
+                Assert.False(Lic.Ensure(out status));
+            Assert.Contains("Salir (退出)", buttons);
+            Assert.DoesNotContain("Continuar prueba (继续试用)", buttons);
+        }
+    }
 
     [Fact]
     public void InvalidStoredValueCountsAsAbsent()
