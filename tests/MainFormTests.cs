@@ -63,6 +63,7 @@ public class MainFormTests
     {
         string dir = Path.Combine(Path.GetTempPath(), "pritarex-set-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
+        using (new TrialTests())   // Ajustes shows the trial days, which starts a trial; this puts it back
         using (Stand stand = new Stand())
         using (MainForm f = new MainForm(stand.Use()))
         {
