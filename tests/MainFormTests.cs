@@ -88,10 +88,9 @@ public class MainFormTests
     [Fact]
     public void MousePressOnTheQueryBoxStartsTheTouchKeyboard()
     {
-        string stubs = Path.GetFullPath(Path.Combine(Stand.Dir, "..", "..", "..", "..", "stubs"));
-        string log = Path.Combine(stubs, "osk.exe.log"), path = Environment.GetEnvironmentVariable("PATH");
+        string log = Path.Combine(Stand.Stubs, "osk.exe.log"), path = Environment.GetEnvironmentVariable("PATH");
         File.Delete(log);
-        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+        Environment.SetEnvironmentVariable("PATH", Stand.Stubs + Path.PathSeparator + path);
         try
         {
             using (Stand stand = new Stand())

@@ -7,6 +7,7 @@ using PritaRex;
 public sealed class Stand : IDisposable
 {
     public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+    public static readonly string Stubs = System.IO.Path.GetFullPath(System.IO.Path.Combine(Dir, "..", "..", "..", "..", "stubs"));
     public readonly string Url;
     readonly WkWeb.Server _server;
 

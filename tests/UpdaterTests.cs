@@ -67,12 +67,11 @@ public class UpdaterTests : IDisposable
     [Fact]
     public void DownloadStagesTheBuildAndStartsTheSwapScript()
     {
-        string stubs = Path.GetFullPath(Path.Combine(Stand.Dir, "..", "..", "..", "..", "stubs"));
-        string log = Path.Combine(stubs, "cmd.exe.log"), bat = Path.Combine(ExeDir, "wk_update.bat");
+        string log = Path.Combine(Stand.Stubs, "cmd.exe.log"), bat = Path.Combine(ExeDir, "wk_update.bat");
         byte[] build = File.ReadAllBytes(typeof(Updater).Assembly.Location);
         string path = Environment.GetEnvironmentVariable("PATH");
         File.Delete(log);
-        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+        Environment.SetEnvironmentVariable("PATH", Stand.Stubs + Path.PathSeparator + path);
         try
         {
             using (Stand stand = new Stand(_data))
