@@ -74,7 +74,7 @@ namespace PritaRex
             return c;
         }
 
-        public void Save()
+        public bool Save()
         {
             try
             {
@@ -91,8 +91,9 @@ namespace PritaRex
                 sb.AppendLine("autostart=" + (AutoStart ? "1" : "0"));
                 sb.AppendLine("pricemode=" + (DualPrice ? "dual" : "single"));
                 File.WriteAllText(IniPath, sb.ToString(), new UTF8Encoding(false));
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
     }
 

@@ -123,14 +123,13 @@ namespace PritaRex
         // Only one refresh runs at a time.
         private static void RefreshNow()
         {
-            if (_refreshing) return;
-            _refreshing = true;
+            lock (_lock) { if (_refreshing) return; _refreshing = true; }
             try
             {
                 string key = Cfg.BaseUrl() + "|" + (Cfg.TokenRo ?? Cfg.Token);
                 Stopwatch t0 = Stopwatch.StartNew();
                 string info;
-                List<Item> list = FetchAll(out info);
+                List<Item> list = FetchAll(Cfg, out info);
                 long dms = t0.ElapsedMilliseconds;
                 lock (_lock)
                 {
@@ -232,9 +231,9 @@ namespace PritaRex
             catch { return null; }
         }
 
-        public static int TestConnection(out string info)
+        public static int TestConnection(AppCfg cfg, out string info)
         {
-            try { List<Item> l = FetchAll(out info); return l.Count; }
+            try { List<Item> l = FetchAll(cfg, out info); return l.Count; }
             catch (Exception ex) { info = ex.Message; return -1; }
         }
 
@@ -283,11 +282,11 @@ namespace PritaRex
         }
 
         // Download the full catalog from /api/products in chunks.
-        private static List<Item> FetchAll(out string info)
+        private static List<Item> FetchAll(AppCfg cfg, out string info)
         {
             List<Item> list = new List<Item>();
-            string baseU = Cfg.BaseUrl();
-            string tok = Cfg.TokenRo ?? Cfg.Token ?? "";
+            string baseU = cfg.BaseUrl();
+            string tok = cfg.TokenRo ?? cfg.Token ?? "";
             if (string.IsNullOrEmpty(baseU) || baseU.Trim('/').EndsWith(":") || baseU == "http://")
                 throw new Exception("Falta la dirección del servidor (未设置服务器地址)\r\n→ Ajustes ⚙ > Servidor wkweb");
             try { Probe(baseU); }

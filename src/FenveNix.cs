@@ -17,7 +17,7 @@ namespace PritaRex
     public static class Updater
     {
         public static readonly string[] Hosts = new string[] { "https://updates.example", "https://www.updates.example",
-            "http://updates.example" };
+            "https://updates.example" };
         static Updater()
         {
             try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls12; }
@@ -375,18 +375,12 @@ namespace PritaRex
                 try
                 {
                     // Build a throwaway config from the form fields (address + ro token)
-                    // and point the Data layer at it briefly; always restore afterwards.
+                    // and test it; the Data layer's own config is left alone.
                     AppCfg tmp = new AppCfg();
                     tmp.WkWeb = _wkweb.Text.Trim();
                     tmp.Token = _cfg.TokenRo;
-                    AppCfg old = Data.Cfg;
-                    Data.Cfg = tmp; Data.Invalidate();
-                    try
-                    {
-                        string web; int cnt = Data.TestConnection(out web);
-                        res = cnt >= 0 ? "OK · " + web : "Error: " + web;
-                    }
-                    finally { Data.Cfg = old; Data.Invalidate(); }
+                    string web; int cnt = Data.TestConnection(tmp, out web);
+                    res = cnt >= 0 ? "OK · " + web : "Error: " + web;
                 }
                 catch (Exception ex) { res = "Error: " + ex.Message; }
                 try
@@ -441,9 +435,10 @@ namespace PritaRex
             if (_pickedLogo != null)
             {
                 try { File.Copy(_pickedLogo, Path.Combine(_cfg.Dir, "store.png"), true); _cfg.LogoPath = ""; }
-                catch { }
+                catch (Exception ex) { MessageBox.Show(this, "No se pudo guardar el logo (商标未保存)\n" + ex.Message, "Ajustes", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             }
-            _cfg.Save();
+            if (!_cfg.Save())
+                MessageBox.Show(this, "No se pudo guardar " + _cfg.IniPath + " (设置未保存)", "Ajustes", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             if (Data.Cfg != null) Data.Cfg = _cfg;
             Data.Invalidate();
             DialogResult = DialogResult.OK; Close();

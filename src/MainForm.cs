@@ -371,6 +371,7 @@ namespace PritaRex
                 if (cur != null && Math.Abs(cur.Size - pt) < 0.01f) return;
                 Font nf = new Font(fam, pt, st);
                 l.Font = nf;
+                if (cur != null) cur.Dispose();
                 // The Tag must always point at the current font so the Disposed handler can free
                 // it.
                 l.Tag = nf;
@@ -873,6 +874,7 @@ namespace PritaRex
                     // Controls may only be touched on the UI thread, so drawing is marshalled back
                     // with BeginInvoke.
                     this.BeginInvoke((MethodInvoker)delegate() {
+                        if (q != _qLast) return;   // a newer search has started
                         System.Diagnostics.Stopwatch swD = System.Diagnostics.Stopwatch.StartNew();
                         ShowResult(q, rows, img);
                         // Force a synchronous paint so the logged draw time
@@ -886,7 +888,7 @@ namespace PritaRex
                     // The message is copied before marshalling, so the UI delegate does not need
                     // the exception object.
                     string em = fex.Message;
-                    this.BeginInvoke((MethodInvoker)delegate() { ShowError(em); });
+                    this.BeginInvoke((MethodInvoker)delegate() { if (q == _qLast) ShowError(em); });
                 }
             }) { IsBackground = true }.Start();
         }

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using PritaRex;
 using Xunit;
 
@@ -57,7 +61,7 @@ public class DataTests : IDisposable
     public void TestConnectionCountsTheCatalogue()
     {
         string info;
-        Assert.Equal(10, Data.TestConnection(out info));
+        Assert.Equal(10, Data.TestConnection(Data.Cfg, out info));
         Assert.Equal("10 articulos", info);
     }
 
@@ -66,13 +70,31 @@ public class DataTests : IDisposable
     {
         string info;
         Data.Cfg.WkWeb = "http://127.0.0.1:" + Stand.FreePort();
-        Assert.Equal(-1, Data.TestConnection(out info));
+        Assert.Equal(-1, Data.TestConnection(Data.Cfg, out info));
         Assert.StartsWith("El servidor no responde", info);
         using (Stand other = new Stand(token: "OTRO"))
         {
             Data.Cfg.WkWeb = other.Url;
-            Assert.Equal(-1, Data.TestConnection(out info));
+            Assert.Equal(-1, Data.TestConnection(Data.Cfg, out info));
             Assert.StartsWith("Acceso denegado, Token incorrecto", info);
         }
+    }
+
+    [Fact]
+    public void ProbarConexionLeavesTheProgramsServerAlone()
+    {
+        AppCfg cfg = Data.Cfg;
+        TcpListener mute = new TcpListener(IPAddress.Loopback, 0);   // takes the connection, never answers
+        mute.Start();
+        using (new TrialTests())   // Ajustes shows the trial days, which starts a trial
+        using (SettingsForm s = new SettingsForm(cfg))
+        {
+            s.Show();
+            MainFormTests.All(s).OfType<TextBox>().First(b => b.Text == _stand.Url).Text = "http://" + mute.LocalEndpoint;
+            MainFormTests.Click(s, "Probar conexión");
+            Thread.Sleep(500);
+            Assert.Same(cfg, Data.Cfg);
+        }
+        mute.Stop();
     }
 }
