@@ -667,12 +667,12 @@ namespace PritaRex
                 prices.RowCount = 2;
                 prices.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
                 prices.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
-                prices.Controls.Add(PriceBox("Mayoreo" + BulkTag(it), Money(it.Mayor), Red, RetailBg), 0, 0);
-                prices.Controls.Add(PriceBox("Menudeo", Money(it.Detalle), Blue, MayorBg), 0, 1);   // azul claro, secundario
+                prices.Controls.Add(PriceBox("Mayoreo" + BulkTag(it), Money(it.Mayor), Red, RedBg), 0, 0);
+                prices.Controls.Add(PriceBox("Menudeo", Money(it.Detalle), Blue, BlueBg), 0, 1);   // azul claro, secundario
             } else {
                 prices.RowCount = 1;
                 prices.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-                prices.Controls.Add(PriceBox("Precio", Money(it.Detalle), Red, RetailBg), 0, 0);
+                prices.Controls.Add(PriceBox("Precio", Money(it.Detalle), Red, RedBg), 0, 0);
             }
             hero.Controls.Add(info, 0, 0);
             hero.SetColumnSpan(info, 2);
@@ -1005,8 +1005,8 @@ namespace PritaRex
         private static readonly Color DarkRed = Color.FromArgb(143, 13, 21);
         private static readonly Color Blue = Color.FromArgb(27, 110, 194);
         private static readonly Color PageBg = Color.FromArgb(238, 242, 247);
-        private static readonly Color RetailBg = Color.FromArgb(255, 244, 244);
-        private static readonly Color MayorBg = Color.FromArgb(239, 246, 254);
+        private static readonly Color RedBg = Color.FromArgb(255, 244, 244);
+        private static readonly Color BlueBg = Color.FromArgb(239, 246, 254);
         private string _lastQ;
         private int _fitPass;
 
