@@ -271,7 +271,7 @@ namespace PritaRex
             srv.AutoSize = true; srv.ForeColor = Color.FromArgb(181, 18, 27);
             srv.Padding = new Padding(0, 12, 0, 0);
             srv.Font = new Font("Segoe UI", 9.5f, FontStyle.Bold);
-            Add2(t, srv);                  // section header, not a label/value pair
+            AddSection(t, srv);                  // section header, not a label/value pair
             Add(t, "Dirección (ej. http://192.168.100.75:81)", _wkweb);
             FlowLayoutPanel tr = new FlowLayoutPanel();
             tr.Dock = DockStyle.Fill; tr.AutoSize = true; tr.WrapContents = false;
@@ -327,7 +327,7 @@ namespace PritaRex
             t.Controls.Add(l, 0, row); t.Controls.Add(c, 1, row);
         }
         // Full-width section caption (does not occupy the right-hand value column).
-        void Add2(TableLayoutPanel t, Control c)
+        void AddSection(TableLayoutPanel t, Control c)
         {
             int row = t.RowCount; t.RowCount = row + 1; t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             t.Controls.Add(c, 0, row); t.SetColumnSpan(c, 2);
