@@ -13,7 +13,7 @@ namespace PritaRex
 {
     public static class Data
     {
-        private sealed class TWebClient : WebClient
+        private sealed class TimedWebClient : WebClient
         {
             public int TimeoutMs = 60000;
             protected override WebRequest GetWebRequest(Uri address)
@@ -273,7 +273,7 @@ namespace PritaRex
         private static WebClient Wc() { return Wc(60000); }
         private static WebClient Wc(int timeoutMs)
         {
-            TWebClient c = new TWebClient();
+            TimedWebClient c = new TimedWebClient();
             c.TimeoutMs = timeoutMs;
             c.Encoding = Encoding.UTF8;
             c.Proxy = null;                 // never auto-detect WPAD/proxy (stalls ~3-5s per request on a LAN)
