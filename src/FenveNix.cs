@@ -60,16 +60,16 @@ namespace PritaRex
             {
                 try
                 {
-                    string baseUrl = (b.Contains("/welnovio/") ? b + "/pritarex.json" : b + "/update/pritarex.json");
+                    string manifestUrl = (b.Contains("/welnovio/") ? b + "/pritarex.json" : b + "/update/pritarex.json");
                     string json;
                     using (TimedWebClient wc = new TimedWebClient()) { wc.Encoding = Encoding.UTF8;
-                        json = wc.DownloadString(baseUrl + "?t=" + DateTime.Now.Ticks); }
+                        json = wc.DownloadString(manifestUrl + "?t=" + DateTime.Now.Ticks); }
                     Version ver = new Version(JsonValue(json, "version"));
                     _file = JsonValue(json, "file"); _sha = JsonValue(json, "sha256").ToUpperInvariant();
                     long.TryParse(JsonValue(json, "size"), out _size);
                     if (_file.Length == 0) throw new Exception("manifest sin file");
                     notes = JsonValue(json, "notes");
-                    _okBase = baseUrl.Substring(0, baseUrl.LastIndexOf('/') + 1);
+                    _okBase = manifestUrl.Substring(0, manifestUrl.LastIndexOf('/') + 1);
                     source = b.Replace("https://", "").Replace("http://", "");
                     return ver;
                 }
