@@ -233,7 +233,7 @@ namespace PritaRex
 
         public static int TestConnection(AppCfg cfg, out string info)
         {
-            try { List<Item> l = FetchAll(cfg, out info); return l.Count; }
+            try { return FetchAll(cfg, out info).Count; }
             catch (Exception ex) { info = ex.Message; return -1; }
         }
 

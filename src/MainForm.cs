@@ -139,8 +139,7 @@ namespace PritaRex
             // Physical tap on the query box pops the Microsoft touch keyboard.
             // Scanner input (HID keystrokes) never fires MouseDown, so the
             // keyboard won't pop for scans.
-            var tb = _txt;
-            tb.MouseDown += (s, e) => { ShowTouchKeyboard(); };
+            _txt.MouseDown += (s, e) => { ShowTouchKeyboard(); };
 
             // ---- product card ----
             _content = new Panel(); _content.Dock = DockStyle.Fill; _content.BackColor = PageBg; _content.Padding = new Padding(14, 4, 14, 14);
