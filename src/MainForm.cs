@@ -687,15 +687,15 @@ namespace PritaRex
                     int H = hero.ClientSize.Height - hero.Padding.Vertical - headH - 8;
                     if (W < 50 || H < 20) return;
                     int cap = W * 42 / 100;
-                    int floor2 = W * 25 / 100;
+                    int floor = W * 25 / 100;
                     // A square photo column is kept between 25% and 42% of the card width. For
                     // example, W = 1000 and H = 400 give cap 420, floor 250 and min(420, 412) =
                     // 412.
-                    int s2 = Math.Max(floor2, Math.Min(cap, H + D(12)));
+                    int side = Math.Max(floor, Math.Min(cap, H + D(12)));
                     // The width is only written when it moves by more than 1 px. Each write
                     // re-runs layout and can raise Resize again.
-                    if (picCol.SizeType != SizeType.Absolute || Math.Abs(picCol.Width - s2) > 1f) {
-                        picCol.SizeType = SizeType.Absolute; picCol.Width = s2;
+                    if (picCol.SizeType != SizeType.Absolute || Math.Abs(picCol.Width - side) > 1f) {
+                        picCol.SizeType = SizeType.Absolute; picCol.Width = side;
                     }
                 } catch { }
             };
@@ -714,11 +714,11 @@ namespace PritaRex
                 // si no cabe, se muestran menos filas. NO se achica la foto.
                 int maxOthers = Math.Max(1, _content.ClientSize.Height * 22 / 100 / Math.Max(1, lineH) - 1);
                 maxOthers = Math.Min(6, maxOthers);   // nunca mas de 6 "otros"
-                int others2 = 0;
+                int shown = 0;
                 foreach (Item x in rows) {
                     // The item shown in the hero is skipped and not counted.
                     if (x == it) continue;
-                    if (++others2 > maxOthers) break;
+                    if (++shown > maxOthers) break;
                     Label o = new Label();
                     o.Text = "• " + x.NombreES + "   " + (string.IsNullOrEmpty(x.Barra) ? x.Id : x.Barra)
                         + (_cfg.DualPrice ? "    Menudeo " + Money(x.Detalle) + " " + Unit() + "    Mayoreo" + BulkTag(x) + " " + Money(x.Mayor) + " " + Unit()
