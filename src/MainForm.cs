@@ -163,14 +163,14 @@ namespace PritaRex
             Activated += (s, e) => { if (!_txt.Focused) _txt.Focus(); };
             // Once a second, focus goes back to the query box and the window tries to take the
             // foreground back (see ReclaimForeground).
-            var th = new Timer(); th.Interval = 1000;
-            th.Tick += (s, e) => {
+            var refocus = new Timer(); refocus.Interval = 1000;
+            refocus.Tick += (s, e) => {
                 try {
                     if (Form.ActiveForm == this && !_txt.Focused) _txt.Focus();
                 } catch { }
                 try { ReclaimForeground(); } catch { }
             };
-            th.Start();
+            refocus.Start();
             // Focus is handed back through BeginInvoke, after the current focus change has
             // finished; calling Focus inside GotFocus would run in the middle of that change.
             gear.GotFocus += (s, e) => { try { BeginInvoke((MethodInvoker)(() => { _txt.Focus(); })); } catch { } };
