@@ -271,7 +271,7 @@ namespace PritaRex
             srv.AutoSize = true; srv.ForeColor = Color.FromArgb(181, 18, 27);
             srv.Padding = new Padding(0, 12, 0, 0);
             srv.Font = new Font("Segoe UI", 9.5f, FontStyle.Bold);
-            AddSection(t, srv);                  // section header, not a label/value pair
+            AddSection(t, srv);            // section header, not a label/value pair
             Add(t, "Dirección (ej. http://192.168.100.75:81)", _wkweb);
             FlowLayoutPanel tr = new FlowLayoutPanel();
             tr.Dock = DockStyle.Fill; tr.AutoSize = true; tr.WrapContents = false;
